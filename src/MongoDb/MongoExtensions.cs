@@ -1,0 +1,28 @@
+using System.Linq.Expressions;
+using MongoDB.Bson.Serialization;
+using MongoDB.Driver;
+
+namespace Box.Applications.Synk.MongoDb
+{
+    public static class MongoExtensions
+    {
+        public static string RenderToString<T>(this FilterDefinition<T> filter)
+        {
+            var serializerRegistry = BsonSerializer.SerializerRegistry;
+            var serializer = serializerRegistry.GetSerializer<T>();
+            var result = filter.Render(serializer, serializerRegistry).ToString();
+            return result;
+        }
+    
+        public static string CreateFilter<T>(Expression<Func<T, bool>> expression)
+        {
+            var filterBuilder = Builders<T>.Filter;
+            var filter = filterBuilder.Where(expression);
+
+            var serializerRegistry = BsonSerializer.SerializerRegistry;
+            var serializer = serializerRegistry.GetSerializer<T>();
+            var result = filter.Render(serializer, serializerRegistry).ToString();
+            return result;
+        }
+    }
+}
