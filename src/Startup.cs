@@ -11,8 +11,6 @@ using Box.Applications.Synk.Interfaces.Helpers;
 using Box.Applications.Synk.Interfaces.Runnables;
 using Box.Applications.Synk.Interfaces.WorkerServices;
 using Box.Applications.Synk.Runnables;
-using Box.Applications.Synk.Tests.Helpers.Facades.ProcessFacade;
-using Box.Applications.Synk.Worker;
 using Box.Applications.Synk.WorkerServices;
 using Box.Applications.Synk.Helpers.Extensions;
 using JinianNet.JNTemplate;
@@ -48,7 +46,7 @@ namespace Box.Applications.Synk
 					services.AddSingleton<IBoxHelpers, BoxHelpers>();
 					services.AddSingleton<IConnectionHelper, ConnectionHelper>();
 					services.AddDataProtection();
-					services.AddHostedService<Worker.Worker>();
+					services.AddHostedService<Worker>();
 					services.AddTransient<ISettingsHelpers, SettingsHelpers>();
 					services.AddTransient<IOSHelper, OSHelper>();
 					services.AddTransient<IBoxQueryHandler, BoxQueryHandler>();
@@ -143,6 +141,7 @@ namespace Box.Applications.Synk
 			var exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? Directory.GetCurrentDirectory();
 			services.AddDbContextFactory<ReportLogContext>(optionsBuilder => optionsBuilder.UseSqlite($"Data Source={Path.Combine(exePath, "reportlog" + testname + ".db")}"), ServiceLifetime.Singleton);
 
+			services.AddTransient<IReportLogContext>(s => s.GetRequiredService<IDbContextFactory<ReportLogContext>>().CreateDbContext());
 			services.AddSingleton<Func<IReportLogContext>>(s => s.GetService<IReportLogContext>);
 		}
 	}

@@ -12,6 +12,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using RestSharp;
 using RestSharp.Authenticators;
+using Timer = System.Timers.Timer;
 
 namespace Box.Applications.Synk.Helpers;
 

@@ -12,7 +12,6 @@ using Box.Applications.Synk.Interfaces.Helpers;
 using Box.Applications.Synk.Interfaces.Models;
 using Box.Applications.Synk.Interfaces.Runnables;
 using Box.Applications.Synk.Interfaces.WorkerServices;
-using BOXBasics.LabPartGlobal.LabPartDefinition;
 
 namespace Box.Applications.Synk.Helpers;
 

@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using BOXBasics;
 using BOXBasics.JSONDefinition.JSON_enums;
 using Box.Applications.Synk.Helpers;
 using Box.Applications.Synk.Helpers.Database;

@@ -1,0 +1,5 @@
+namespace Box.Applications.Synk.Helpers;
+
+public interface ILifecycleHandler
+{
+}

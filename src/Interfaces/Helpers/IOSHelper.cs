@@ -1,0 +1,8 @@
+using System.Runtime.InteropServices;
+
+namespace Box.Applications.Synk.Interfaces.Helpers;
+
+public interface IOSHelper
+{
+    bool IsOSPlatform(OSPlatform platform);
+}

@@ -1,0 +1,6 @@
+namespace Box.Applications.Synk.Interfaces.Helpers;
+
+public interface IProcessFacade
+{
+    void Start(string fileName, string arguments);
+}

@@ -1,0 +1,8 @@
+namespace Box.Applications.Synk.Interfaces.Helpers;
+
+public interface ISettingsHelpers
+{
+    string SynkClientId { get; }
+
+    string Token { get; }
+}

@@ -1,0 +1,5 @@
+namespace Box.Applications.Synk.Models.ModuleServiceModels;
+
+public class RoutingDto
+{
+}
