@@ -1,3 +1,4 @@
+using System.Text;
 using BOXBasics.ConversionDefinition.Conversion_datadetail;
 using BOXBasics.SubLabs;
 using Box.Applications.Synk.Interfaces.Helpers;
@@ -132,11 +133,11 @@ public class SynkFunctions : ISynkFunctions
                     // Liegt die Datei desselben Auftrags noch im Ordner, wird die neue Nachricht angehängt
                     if (File.Exists(fileName))
                     {
-                        content = converter.CombineLDTMessages(info.JCont, File.ReadAllText(fileName), content, scheme, isLdt3);
+                        content = converter.CombineLDTMessages(info.JCont, File.ReadAllText(fileName, Encoding.Latin1), content, scheme, isLdt3);
                     }
                 }
 
-                File.WriteAllText(fileName, content);
+                File.WriteAllText(fileName, content, Encoding.Latin1);
                 if (CheckForPdfPath() && pdfFile != null)
                 {
                     Directory.CreateDirectory(PdfPath);
