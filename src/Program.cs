@@ -161,12 +161,12 @@ namespace Box.Applications.Synk
             // Aktualisierte Loader-Dateien übernehmen
             if (File.Exists(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar + "Box.Applications.Synk.Loader.exe.tmp"))
             {
-                File.Move(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar + "Box.Applications.Synk.Loader.exe.tmp", Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar + "Box.Applications.Synk.Loader.exe");
+                File.Move(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar + "Box.Applications.Synk.Loader.exe.tmp", Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar + "Box.Applications.Synk.Loader.exe", true);
             }
 
             if (File.Exists(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar + "Box.Applications.Synk.Loader.dll.tmp"))
             {
-                File.Move(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar + "Box.Applications.Synk.Loader.dll.tmp", Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar + "Box.Applications.Synk.Loader.dll");
+                File.Move(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar + "Box.Applications.Synk.Loader.dll.tmp", Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar + "Box.Applications.Synk.Loader.dll", true);
             }
 
             Console.WriteLine(@"

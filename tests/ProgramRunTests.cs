@@ -50,8 +50,8 @@ public class ProgramRunTests
         var spool = Path.Combine(ProgramDir, "printers", "Station-T");
         if (Directory.Exists(spool)) Directory.Delete(spool, true);
         var loader = Path.Combine(ProgramDir, "Box.Applications.Synk.Loader.dll");
-        File.Delete(loader);
-        File.WriteAllText(loader + ".tmp", "loader");
+        File.WriteAllText(loader, "alt");
+        File.WriteAllText(loader + ".tmp", "neu");
 
         var log = Run(box, "e2e", "SETDT:01.01.2021");
 
@@ -67,7 +67,7 @@ public class ProgramRunTests
         Assert.Equal(6, box.Updates.Count);
         Assert.Contains("6 Befunde uebertragen", log);
         Assert.Contains("A-4", File.ReadAllText(Path.Combine(env.Dir, "protokoll", "protokoll.pdf")));
-        Assert.True(File.Exists(loader));
+        Assert.Equal("neu", File.ReadAllText(loader));
         for (var i = 0; i < 50 && !File.Exists(Path.Combine(env.Dir, "export.log")); i++) Thread.Sleep(100);
         Assert.Equal(["started"], File.ReadAllLines(Path.Combine(env.Dir, "export.log")));
 
