@@ -25,7 +25,7 @@ public class TestEnv
     public TestEnv(int secondaryDuration = 300)
     {
         Box.Config = Config(Dir);
-        Configuration = new ConfigurationBuilder().AddJsonFile(FakeBox.WriteSettings("env"))
+        Configuration = new ConfigurationBuilder().AddJsonFile(FakeBox.WriteSettings(Path.GetFileName(Dir)))
             .AddInMemoryCollection(new Dictionary<string, string> { ["BoxApi:SecondaryDuration"] = secondaryDuration.ToString() })
             .Build();
         Connection = new ConnectionHelper(Configuration, NullLogger<Worker>.Instance, Settings, Box);
