@@ -32,19 +32,19 @@ namespace Box.Applications.Synk
         
         
         /// <summary>
-        /// Zertifikat in Base64Forman, für den Zugriff auf die eingebaute Web-API.
+        /// Einstellung mit dem Zertifikat in Base64Format (und <c>…Password</c> mit seinem Passwort), für den Zugriff auf die eingebaute Web-API.
         /// </summary>
-        private const string Pfx = "MIIELAIBAzCCA+IGCSqGSIb3DQEHAaCCA9MEggPPMIIDyzCCAoIGCSqGSIb3DQEHBqCCAnMwggJvAgEAMIICaAYJKoZIhvcNAQcBMFcGCSqGSIb3DQEFDTBKMCkGCSqGSIb3DQEFDDAcBAiu0Le/c27REAICCAAwDAYIKoZIhvcNAgkFADAdBglghkgBZQMEASoEENzn0qOKec1/9hq5qgMplp+AggIA21E6rHw6uN15xWe1SyS7gyLd5KgVGJmtAaJjGObid6Kohe8iINOu0I5k1VX/iyrBgfsMdq+dx136ZDqg87JA1fq19rhQyLSqjmABFOyGNW5KS8F7ZcMJ7hVzkUpbxPY6+2DIMn2y/87jhvjX+98ITXteVFyJ1x/XxhSitiNYhvnDe0f6UqNjV49ooqxEIfyO+SFn2tzXzsRGnksfkdZcaQxejK2Q5zegFS0GZwASVozPJVyHJ/Teokepkgb488zUt/2I7Euxym1zon0t0srzSGKz1VAxjWJgaHeU0oYf+s0f7FgBZEyS3RNBOoataY0AT1yICVqEplMeM9C5weyP2LU7LU0GAN80+g74dqGVA+lILgQgDx1Y7TvCbbQjn2i9lPNT7XTs4wvwal8wCD9WM41dgTcNFBUdlhB1Aj9HJg4fwm5jwfMg0sv7BTe391TrJrnwEdMhubmqkIQfaUbuIJxNzy9Yn7OEuYMghIMvoTnMRM4CQtLJFGw+E57O6lBTGQQyg1JisQpRHJ2NK9arcX4r0sd/31hvZynNC50qam0PTIw0mrXJD+BNX3EABWm/f6Cv2Oyxzdy+/yxqpmg3SWNo0h8wNjvqSGR4GIkRSB9KkPetaHrpsPeXREQjqNpYpLFSrcA0eZGsXuAIbgO06tTG/mU5vadQ5ymsWGTo9iwwggFBBgkqhkiG9w0BBwGgggEyBIIBLjCCASowggEmBgsqhkiG9w0BDAoBAqCB7zCB7DBXBgkqhkiG9w0BBQ0wSjApBgkqhkiG9w0BBQwwHAQIQq3tR9VG79ICAggAMAwGCCqGSIb3DQIJBQAwHQYJYIZIAWUDBAEqBBC3qm3afDU8J1kFbPrWXUIuBIGQjxZAKW4Z71s2uLppOrZu5Z8cX4v/xPxRcZjtFcOtn8hsuc8SLWYXvFtLs0LbOQQiszCdM5ElsnWujdBqJwmzUE/zwye2qFVJcw9HnYPBP54oE7u/AeBjNIv0OvrVy9sIx9ifYT65oOdypEKc61isc2MUB6AdTXD12x4u3tw56zQ2oKJOhFaTALOyVLwcXufLMSUwIwYJKoZIhvcNAQkVMRYEFDDXgW7Ift49DFWjQkwbdBv8pm6pMEEwMTANBglghkgBZQMEAgEFAAQg3eH2advfOIi2WNzZMWRyxIFIoeWek6yCNdIvn2jQIPsECGUJjHeqbiNOAgIIAA==";
+        private const string Pfx = "Softwaretoken:Pfx";
         
         /// <summary>
-        /// Zertifikat in Base64Forman, für den Zugriff auf die eingebaute Web-API.
+        /// Einstellung mit dem Zertifikat in Base64Format (und <c>…Password</c> mit seinem Passwort), für den Zugriff auf die eingebaute Web-API.
         /// </summary>
-        private const string PfxNew = "MIIELAIBAzCCA+IGCSqGSIb3DQEHAaCCA9MEggPPMIIDyzCCAoIGCSqGSIb3DQEHBqCCAnMwggJvAgEAMIICaAYJKoZIhvcNAQcBMFcGCSqGSIb3DQEFDTBKMCkGCSqGSIb3DQEFDDAcBAgF0XpT4RizqQICCAAwDAYIKoZIhvcNAgkFADAdBglghkgBZQMEASoEEG7o1pBgnWZlGQsn7ShVPiGAggIA97UZM31dHZj4+kHkG0fWh9cfJh70MxN+k6/fg7aZ6Iz4TNmPO2BkASLgffzYfasXICx6sFLupIegYPnVKaZ/thR9gDorncZYTIdJVanuWZM363U2LiCVMoSyFQx0mR5ABNFwIs+yOdR1amD/A/Pk2+WC9dmE3Nr8ULGkXdy5KaCNvEQw1VwFD6P7HW1u0MeLbCUwAkEx4kAMp2TuTafbJnIxbs+5vJ7of1X0KstsZXO25bHQJyeVPRD+/qSQQ43fi71WgYoJGqLelKluO1jCPGB2dHlf3qXCMo7NFhHD/+c5xtELp4UdE5rSfVKOTx8x1XSKGXDY95wLwoO8iRT0Ru9zUXZxBZ7zojJWMy2D5M+RTu5VOrFk56dORKn5VT86aA2ppX0VES5meXRypydrLf+12wjQzp4ljyWXcKyUsFrPq+a0gvf8N3SYDXIW4FDVW2zwmJydYg+93EUybsOEOjgLQII1mEhbtfQlE+djBgjVR8zgxpzjg3KOTWfJ3GfIy0sn/pIeBOsqUYXYt96nas1r7OzN6jcycIglO3E1zvIFfAGNler68+FkkTyXGHB+TKr2luHSUiM/oFX2NjwnEg9a7tZslKFpgmn7WrRZT9sMJYBWrKAb0LDtNq9yq1F5BWQGEjSppAZxKOvzQqLYt/b+8PR2oMrMWoHIl58cldEwggFBBgkqhkiG9w0BBwGgggEyBIIBLjCCASowggEmBgsqhkiG9w0BDAoBAqCB7zCB7DBXBgkqhkiG9w0BBQ0wSjApBgkqhkiG9w0BBQwwHAQIm1XDJ4J4JBkCAggAMAwGCCqGSIb3DQIJBQAwHQYJYIZIAWUDBAEqBBCqBI5zu89XTqTmIOrZMxJGBIGQKevf+ScHdr3SkJ+3ejyj8K32dchjURc2rGfg0BBJG61aHIZW38YHNXbV2S317vSZJIQ8cQ7WQ+MzXt7ITszLMunTZXJpeAiWTJvyi+MApRncI81DZLTFB1vMkyMmskzWynmZ5pmeX19AbeMdid1ir84fWfabEA71ScljJdjjXqUEiPZABzhvSDsp7P+DExBOMSUwIwYJKoZIhvcNAQkVMRYEFAoNNdXQ5mnPvbDoAUy5k9Gqd4DMMEEwMTANBglghkgBZQMEAgEFAAQgN551lTFb5RepLoaCIJPqSRNNX2SF6dCkPvhWwPUUXgEECIlSKkrzH+VLAgIIAA==";
+        private const string PfxNew = "Softwaretoken:PfxNew";
 
         /// <summary>
-        /// Zertifikat in Base64Forman, für den Zugriff auf die eingebaute Web-API.
+        /// Einstellung mit dem Zertifikat in Base64Format (und <c>…Password</c> mit seinem Passwort), für den Zugriff auf die eingebaute Web-API.
         /// </summary>
-        private const string PfxNewDomain = "MIIELAIBAzCCA+IGCSqGSIb3DQEHAaCCA9MEggPPMIIDyzCCAoIGCSqGSIb3DQEHBqCCAnMwggJvAgEAMIICaAYJKoZIhvcNAQcBMFcGCSqGSIb3DQEFDTBKMCkGCSqGSIb3DQEFDDAcBAhGdr3YY5aYPwICCAAwDAYIKoZIhvcNAgkFADAdBglghkgBZQMEASoEEMs6KzIwsNXsKqcuf+/gj4eAggIAIw0AIS8a6byxxykp80drKIhCRAnappL+w+Rkayj48bLkQZ88g0nJT/XhqU/wWr3+cZtDYWFGwcN/H4ZnhmM7Vr1yXzxocNvmTnbRDnSwv3hUfPL0AVbj3YgI6MfLJPJUJ+2VOQGRvCnHyOPTFaq8KorAkZyrQH121hP0HetxgSUM31QCe8WaeHh2F81qrfRhQwaB9Ob5+bTED1VHGYgWfmWUaODp7bTZ1Y3fqrw1uyRvM/zv2MgOAykwZ0BXpDiNNlB3EaNPMUrq/ZVs5Ai7D6eJ016Gu66y3b1vdg7rgmx0/VrKm6okBAbddDdU4aiGJsMymrAl1/S+QAAT4N0W70y4ju4CoLm6tHhDzM7OzqwhEeT+OskLHt9RSaRj++TkEjX176nGRVfw5gyuUQEJW0eN2IBBO6tJfC1V6j1iFxJdEbFUEfpmdLg4v45FSzxGYa9GS11F6yiv8APA9rHjN+FAhDJbFATi18ji/QgTmKifeHRDcMwgu8X1A8ZqfOD9Eaq/gQfdLy4G1w6vqF/5DtJ7RlMf3Kj6vhACaZ3TREtcuRb8ZBC0e3/GUOZb8FvczclurKJwRrA4+lpMSwI5GUE/+WjP3Vvvg5i4+9UZZTjFoIEiCG+Vgm8hDd/tLTQ4xP6rLGSxP3gLj2RF7247nlD1lwaWYrw76Z0tJtx4YDkwggFBBgkqhkiG9w0BBwGgggEyBIIBLjCCASowggEmBgsqhkiG9w0BDAoBAqCB7zCB7DBXBgkqhkiG9w0BBQ0wSjApBgkqhkiG9w0BBQwwHAQIjtaRR4mctAYCAggAMAwGCCqGSIb3DQIJBQAwHQYJYIZIAWUDBAEqBBDvvkf7Zyl9/4SbQqikGbNTBIGQLnK2EvgfDcWyL7aGp9ZBAACZUzx7eVpXyfhR7X68LnPxoHmQm6tomR/NG9jahAJFVjD4YrDz+j8KWG6848G0pmZ3qFROnOjwWSKDLtBRGtKuma2xmUph6ObFhkhlqZlbUy7vHutWrPUrDeEU8nrXMh9IGmT8kgBs8vexuyDcTJiKk8bfdg57MwpO8ue/9tnfMSUwIwYJKoZIhvcNAQkVMRYEFEDdZwiQwcryOGUBUiFu4p2uktcWMEEwMTANBglghkgBZQMEAgEFAAQgwBYXitArfKMCsi1oaDyKbY2JRXBuJQAkrjrb84BEtx0ECETq/qY4FC/zAgIIAA==";
+        private const string PfxNewDomain = "Softwaretoken:PfxNewDomain";
 
         /// <summary>
         /// Http-Message-Handler für Testzwecke.
@@ -81,17 +81,18 @@ namespace Box.Applications.Synk
         /// </summary>
         private static WebServer CreateWebServer(bool newPfx = false, bool newPfxDomain = false)
         {
-            System.Security.Cryptography.X509Certificates.X509Certificate2 certificate = new(Convert.FromBase64String(Pfx), "VaultSynk-ST-2024");
+            var certificates = new ConfigurationBuilder().AddJsonFile(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "appsettings.json")).Build();
+            System.Security.Cryptography.X509Certificates.X509Certificate2 certificate = new(Convert.FromBase64String(certificates[Pfx]), certificates[Pfx + "Password"]);
 
             if(newPfx)
             {
-                certificate = new(Convert.FromBase64String(PfxNew), "VaultSynk-ST-2026");
+                certificate = new(Convert.FromBase64String(certificates[PfxNew]), certificates[PfxNew + "Password"]);
                 Console.WriteLine("Neues Zertifikat wird verwendet");
             }
 
             if (newPfxDomain)
             {
-                certificate = new(Convert.FromBase64String(PfxNewDomain), "VaultSynk-ST-2024");
+                certificate = new(Convert.FromBase64String(certificates[PfxNewDomain]), certificates[PfxNewDomain + "Password"]);
                 Console.WriteLine("Neues Zertifikat (Neue Domain) wird verwendet");
             }
 

@@ -142,7 +142,7 @@ namespace Box.Applications.Synk
 			services.AddDbContextFactory<ReportLogContext>(optionsBuilder => optionsBuilder.UseSqlite($"Data Source={Path.Combine(exePath, "reportlog" + testname + ".db")}"), ServiceLifetime.Singleton);
 
 			services.AddTransient<IReportLogContext>(s => s.GetRequiredService<IDbContextFactory<ReportLogContext>>().CreateDbContext());
-			services.AddSingleton<Func<IReportLogContext>>(s => s.GetService<IReportLogContext>);
+			services.AddSingleton<Func<IReportLogContext>>(s => s.GetRequiredService<IDbContextFactory<ReportLogContext>>().CreateDbContext);
 		}
 	}
 }

@@ -5,7 +5,10 @@ using Box.Applications.Synk.Helpers.Database;
 using Box.Applications.Synk.Interfaces.Models;
 using Box.Applications.Synk.Tests.Helpers;
 using Box.Applications.Synk.WorkerServices;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
+using System.Runtime.CompilerServices;
 using Xunit;
 
 namespace Box.Applications.Synk.Tests;
@@ -109,5 +112,24 @@ public class ReportLogTests
         Assert.Equal(50, result.Count);
         Assert.True(_handler.HasRemainingReports);
         Assert.All(result.Keys, id => Assert.Contains(id.ToString(), filter));
+    }
+
+    [Fact]
+    public void LogContextFactory_OfTheProgram_KeepsNoDisposedContext()
+    {
+        using var host = Startup.CreateHostBuilder(new RuntimeSettings(), null, null, null, "-factory").Build();
+
+        var context = CreateAndDispose(host.Services.GetRequiredService<Func<IReportLogContext>>());
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+
+        Assert.False(context.IsAlive);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static WeakReference CreateAndDispose(Func<IReportLogContext> logs)
+    {
+        using var log = logs();
+        return new WeakReference(log);
     }
 }
