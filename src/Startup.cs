@@ -141,7 +141,6 @@ namespace Box.Applications.Synk
 			var exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? Directory.GetCurrentDirectory();
 			services.AddDbContextFactory<ReportLogContext>(optionsBuilder => optionsBuilder.UseSqlite($"Data Source={Path.Combine(exePath, "reportlog" + testname + ".db")}"), ServiceLifetime.Singleton);
 
-			services.AddTransient<IReportLogContext>(s => s.GetRequiredService<IDbContextFactory<ReportLogContext>>().CreateDbContext());
 			services.AddSingleton<Func<IReportLogContext>>(s => s.GetRequiredService<IDbContextFactory<ReportLogContext>>().CreateDbContext);
 		}
 	}
