@@ -36,7 +36,7 @@ public class ExportTests
     }
 
     [Fact]
-    public void PrintPdFs_SpoolsOnTheNamedPrinterAndLeavesOutAFailedPrint()
+    public void PrintPdfs_SpoolsOnTheNamedPrinterAndLeavesOutAFailedPrint()
     {
         var functions = new TestEnv().SynkFunctions();
         var printer = "Station-" + Guid.NewGuid().ToString("N")[..8];
@@ -44,7 +44,7 @@ public class ExportTests
         var broken = Info("A-2", null, routingTypes.Print, printer);
         var exports = new List<ExportModel>();
 
-        var done = functions.PrintPdFs(new()
+        var done = functions.PrintPdfs(new()
         {
             [good] = new PDFPrintModels { PDFArray = Encoding.ASCII.GetBytes("%PDF-1.4 x"), PrintDef = printer },
             [broken] = new PDFPrintModels { PDFArray = Encoding.ASCII.GetBytes("kein PDF"), PrintDef = printer }

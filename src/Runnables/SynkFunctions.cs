@@ -75,7 +75,7 @@ public class SynkFunctions : ISynkFunctions
         _subLabClasses[originId ?? ""] = subLabClasses;
     }
 
-    public List<RoutingInfo> PrintPdFs(Dictionary<RoutingInfo, PDFPrintModels> pdfFiles, ref List<ExportModel> exportData)
+    public List<RoutingInfo> PrintPdfs(Dictionary<RoutingInfo, PDFPrintModels> pdfFiles, ref List<ExportModel> exportData)
     {
         var printed = new List<RoutingInfo>();
         foreach (var (info, model) in pdfFiles)

@@ -230,7 +230,7 @@ namespace Box.Applications.Synk.WorkerServices
             
                 if (pdfFiles.Count > 0)
                 {
-                    returnValues.AddRange(pdfPrinter.PrintPdFs(pdfFiles, ref exportData));
+                    returnValues.AddRange(pdfPrinter.PrintPdfs(pdfFiles, ref exportData));
                 }
                 if (digitalFiles.Count > 0)
                 {

@@ -29,7 +29,7 @@ public interface ISynkFunctions
 
     void SetSubLabClasses(List<SubLabClass> subLabClasses, string originId);
 
-    List<RoutingInfo> PrintPdFs(Dictionary<RoutingInfo, PDFPrintModels> pdfFiles, ref List<ExportModel> exportData);
+    List<RoutingInfo> PrintPdfs(Dictionary<RoutingInfo, PDFPrintModels> pdfFiles, ref List<ExportModel> exportData);
 
     List<RoutingInfo> ExportDigital(Dictionary<RoutingInfo, byte[]> digitalFiles, bool doExport, ref List<ExportModel> exportData);
 }
