@@ -13,7 +13,7 @@ namespace Box.Applications.Synk
         private readonly bool _hasConfigs;
         private readonly IHostApplicationLifetime _hostApplicationLifetime;
         private readonly ILogger<IWorker> _logger;
-        private readonly ISynkFunctions _pdfPrinter;
+        private readonly ISynkFunctions _synkFunctions;
         private readonly Func<IPdfProtocolCreator> _pdfProtocolCreatorFactory;
         private readonly IOSHelper _osHelper;
         private readonly IBoxQueryHandler _boxQueryHandler;
@@ -33,7 +33,7 @@ namespace Box.Applications.Synk
             IOSHelper osHelper,
             IBoxQueryHandler boxQueryHandler,
             IRuntimeSettings settings,
-            Func<ISynkFunctions> pdfPrinterFactory,
+            Func<ISynkFunctions> synkFunctionsFactory,
             Func<IPdfProtocolCreator> pdfProtocolCreatorFactory)
         {
             _logger = logger;
@@ -45,14 +45,14 @@ namespace Box.Applications.Synk
             var client = _settings.IsService ? "Service" : "SynkClient";
             try
             {
-                _pdfPrinter = pdfPrinterFactory.Invoke();
-                if (!_pdfPrinter.CheckSynkConfig()) // Config überprüfen
+                _synkFunctions = synkFunctionsFactory.Invoke();
+                if (!_synkFunctions.CheckSynkConfig()) // Config überprüfen
                 {
                     _logger.LogError("Keine Synk-Konfiguration gefunden! {clientName} wird beendet.", client);
                     _wantsToEnd = true;
                 }
 
-                _hasConfigs = _pdfPrinter.HasConfigs(); // wegen sql initialisierung muss dies gecheckt werden
+                _hasConfigs = _synkFunctions.HasConfigs(); // wegen sql initialisierung muss dies gecheckt werden
             }
             catch (Helpers.OfflineException)
             {
@@ -113,7 +113,7 @@ namespace Box.Applications.Synk
 
                         _wasOnline = true;
 
-                        var dict = await _boxQueryHandler.CollectAvailableReports(_pdfPrinter.CheckForPdfPath());
+                        var dict = await _boxQueryHandler.CollectAvailableReports(_synkFunctions.CheckForPdfPath());
 
                         hasFollowersOrAttachements = _boxQueryHandler.HasRemainingReports;
 
@@ -122,7 +122,7 @@ namespace Box.Applications.Synk
                             var requestModel = _boxQueryHandler.GetRequestModel(dict.Keys);
                             var result = await _boxQueryHandler.GetItemsFromBox(requestModel);
 
-                            _boxQueryHandler.ProcessBoxApiResult(result, dict, _pdfPrinter, ref exportModelList, ref isOK, ref countedCalls);
+                            _boxQueryHandler.ProcessBoxApiResult(result, dict, _synkFunctions, ref exportModelList, ref isOK, ref countedCalls);
 
                             hasFollowersOrAttachements = _boxQueryHandler.HasRemainingReports || (result?.HasFollowers ?? false);
                         }

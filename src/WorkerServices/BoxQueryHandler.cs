@@ -166,7 +166,7 @@ namespace Box.Applications.Synk.WorkerServices
             SearchResponseModel    resultModel,
             Dictionary<Guid,
                 List<Guid>>     allowedRoutings,
-            ISynkFunctions         pdfPrinter,
+            ISynkFunctions         synkFunctions,
             ref List<ExportModel> exportData, 
             ref bool               isFirstRun,
             ref int                countedCalls
@@ -222,7 +222,7 @@ namespace Box.Applications.Synk.WorkerServices
                         routingIgnore: routingIgnore, 
                         pdfFiles: pdfFiles, 
                         digitalFiles: digitalFiles,
-                        pdfPrinter: pdfPrinter
+                        synkFunctions: synkFunctions
                     ).Wait();
                 }
 
@@ -230,12 +230,12 @@ namespace Box.Applications.Synk.WorkerServices
             
                 if (pdfFiles.Count > 0)
                 {
-                    returnValues.AddRange(pdfPrinter.PrintPdfs(pdfFiles, ref exportData));
+                    returnValues.AddRange(synkFunctions.PrintPdfs(pdfFiles, ref exportData));
                 }
                 if (digitalFiles.Count > 0)
                 {
                     var doExport = _settings.IsService || isFirstRun;
-                    returnValues.AddRange(pdfPrinter.ExportDigital(digitalFiles, doExport, ref exportData));
+                    returnValues.AddRange(synkFunctions.ExportDigital(digitalFiles, doExport, ref exportData));
                     isFirstRun = false;
                 }
                 if (routingIgnore.Count > 0)

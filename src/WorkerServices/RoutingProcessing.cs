@@ -30,7 +30,7 @@ public class RoutingProcessing : IRoutingProcessing
         List<RoutingInfo> routingIgnore,
         Dictionary<RoutingInfo, PDFPrintModels> pdfFiles,
         Dictionary<RoutingInfo, byte[]> digitalFiles,
-        ISynkFunctions pdfPrinter)
+        ISynkFunctions synkFunctions)
     {
         var hasLoggedJobWork = false;
             // Only consider the valid entries
@@ -66,7 +66,7 @@ public class RoutingProcessing : IRoutingProcessing
             switch (routVal.route_type)
             {
                 case routingTypes.Digital:
-                    await ProcessDigitalRouting(res, routVal, digitalFiles, pdfPrinter);
+                    await ProcessDigitalRouting(res, routVal, digitalFiles, synkFunctions);
                     break;
                 case routingTypes.Print:
                     await ProcessStationPrintRouting(res, routVal, pdfFiles);
@@ -118,7 +118,7 @@ public class RoutingProcessing : IRoutingProcessing
         JSON_fulldata res, 
         JSON_routing routVal, 
         Dictionary<RoutingInfo, byte[]> digitalFiles, 
-        ISynkFunctions pdfPrinter)
+        ISynkFunctions synkFunctions)
     {
         var routInfo = new RoutingInfo
                        {
@@ -141,7 +141,7 @@ public class RoutingProcessing : IRoutingProcessing
             digitalFiles.Add(routInfo, Array.Empty<byte>());
         }
 
-        if (pdfPrinter.ChkSubLabOrigin(res.full_maindetail.main_OriginID))
+        if (synkFunctions.ChkSubLabOrigin(res.full_maindetail.main_OriginID))
         {
             return;
         }
@@ -149,7 +149,7 @@ public class RoutingProcessing : IRoutingProcessing
         try
         {
             var subLabClasses = await _boxHelpers.GetSubLabClassAsync(res.full_maindetail.main_OriginID);
-            pdfPrinter.SetSubLabClasses(subLabClasses, res.full_maindetail.main_OriginID);
+            synkFunctions.SetSubLabClasses(subLabClasses, res.full_maindetail.main_OriginID);
         }
         catch (Exception)
         {

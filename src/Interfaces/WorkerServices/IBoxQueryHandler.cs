@@ -18,7 +18,7 @@ public interface IBoxQueryHandler
     void ProcessBoxApiResult(
         SearchResponseModel resultModel,
         Dictionary<Guid, List<Guid>> allowedRoutings,
-        ISynkFunctions pdfPrinter,
+        ISynkFunctions synkFunctions,
         ref List<ExportModel> exportData,
         ref bool isFirstRun,
         ref int countedCalls);

@@ -12,5 +12,5 @@ public interface IRoutingProcessing
         List<RoutingInfo> routingIgnore,
         Dictionary<RoutingInfo, PDFPrintModels> pdfFiles,
         Dictionary<RoutingInfo, byte[]> digitalFiles,
-        ISynkFunctions pdfPrinter);
+        ISynkFunctions synkFunctions);
 }
