@@ -69,11 +69,11 @@ namespace Box.Applications.Synk
 
 					if (ldtConverter == null)
 					{
-						services.AddTransient<Func<string, string, IJsonConvertToLdtFacade>>(s => (exp1, exp2) => ActivatorUtilities.CreateInstance<JsonConvertToLdtFacade>(s, exp1, exp2));
+						services.AddTransient<Func<string, string, IJsonConvertToLdtFacade>>(s => (exportingModule, exportingModuleVersion) => ActivatorUtilities.CreateInstance<JsonConvertToLdtFacade>(s, exportingModule, exportingModuleVersion));
 					}
 					else
 					{
-						services.AddTransient<Func<string, string, IJsonConvertToLdtFacade>>(s => (exp1, exp2) => ldtConverter);
+						services.AddTransient<Func<string, string, IJsonConvertToLdtFacade>>(s => (exportingModule, exportingModuleVersion) => ldtConverter);
 					}
 					services.AddTransient<IPdfPrinterFacade, PdfPrinterFacade>();
 					services.AddTransient<IProcessFacade, ProcessFacade>();
@@ -97,8 +97,8 @@ namespace Box.Applications.Synk
 				{ "BoxApi:OfflineWaitDuration", "notSet" }
 			};
 			var cliParameters = new Dictionary<string, string>();
-			string[] args2              = { "-baseUrl", "-secondaryUrl", "-secondaryDuration", "-offlineWaitDuration" };
-			foreach (var arg in args2.Where(args.Contains))
+			string[] cliParameterNames = { "-baseUrl", "-secondaryUrl", "-secondaryDuration", "-offlineWaitDuration" };
+			foreach (var arg in cliParameterNames.Where(args.Contains))
 			{
 				cliParameters["BoxApi:" + arg.Replace("-", "").ToUpperFirstChar()] = args[Array.IndexOf(args, arg) + 1];
 			}

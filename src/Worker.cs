@@ -61,7 +61,7 @@ namespace Box.Applications.Synk
             }
             catch (Exception)
             {
-                _logger.LogError("Synk-Konfiguration konnte nicht geladen werden! {clientNAme} wird beendet.", client);
+                _logger.LogError("Synk-Konfiguration konnte nicht geladen werden! {clientName} wird beendet.", client);
                 _wantsToEnd = true;
             }
 
@@ -84,7 +84,7 @@ namespace Box.Applications.Synk
                 StopWorker(stoppingToken);
             }
 
-            var isOK = true;
+            var isFirstRun = true;
             var countedCalls = -1;
             var exportModelList = new List<Interfaces.Models.ExportModel>();
 
@@ -122,7 +122,7 @@ namespace Box.Applications.Synk
                             var requestModel = _boxQueryHandler.GetRequestModel(dict.Keys);
                             var result = await _boxQueryHandler.GetItemsFromBox(requestModel);
 
-                            _boxQueryHandler.ProcessBoxApiResult(result, dict, _synkFunctions, ref exportModelList, ref isOK, ref countedCalls);
+                            _boxQueryHandler.ProcessBoxApiResult(result, dict, _synkFunctions, ref exportModelList, ref isFirstRun, ref countedCalls);
 
                             hasFollowersOrAttachements = _boxQueryHandler.HasRemainingReports || (result?.HasFollowers ?? false);
                         }

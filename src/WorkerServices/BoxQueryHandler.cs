@@ -119,7 +119,7 @@ namespace Box.Applications.Synk.WorkerServices
                 return null;
             }
 
-            var stationBuildFilters = reports
+            var reportFilters = reports
                 .Select(report => 
                     Builders<LabReportWorkFlow>
                         .Filter.Where(workflow => workflow.Id == report))
@@ -127,7 +127,7 @@ namespace Box.Applications.Synk.WorkerServices
             
             var mainFilter = new List<FilterDefinition<LabReportWorkFlow>>
             {
-                Builders<LabReportWorkFlow>.Filter.Or(stationBuildFilters)
+                Builders<LabReportWorkFlow>.Filter.Or(reportFilters)
             };
             
             var rModel = new SearchRequestModel

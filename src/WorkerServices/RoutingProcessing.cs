@@ -16,12 +16,12 @@ public class RoutingProcessing : IRoutingProcessing
     private readonly IBoxHelpers      _boxHelpers;
     private readonly Func<IReportLogContext> _logContextFactory;
 
-    public RoutingProcessing(ILogger<Worker> logger, IBoxHelpers boxHelpers, Func<IReportLogContext> reportLogContext, IRuntimeSettings settings)
+    public RoutingProcessing(ILogger<Worker> logger, IBoxHelpers boxHelpers, Func<IReportLogContext> logContextFactory, IRuntimeSettings settings)
     {
         _settings = settings;
         _boxHelpers = boxHelpers;
         _logger = logger;
-        _logContextFactory = reportLogContext;
+        _logContextFactory = logContextFactory;
     }
 
     public async Task ProcessRoutings(
