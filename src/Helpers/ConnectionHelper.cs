@@ -67,9 +67,6 @@ public class ConnectionHelper : IConnectionHelper
 
     public void InitClients(string token)
     {
-        var userAgent = $"SynkClient/{_programVersion} ({RuntimeInformation.OSDescription} " +
-                        $"{RuntimeInformation.OSArchitecture.ToString()}, {RuntimeInformation.FrameworkDescription})";
-
         _baseNoauthClient = new RestClient(_baseUrl,
             options =>
             {
@@ -271,13 +268,11 @@ public class ConnectionHelper : IConnectionHelper
             version = "0.0.9";
         }
 
-        var platform = RuntimeInformation.RuntimeIdentifier.ToString().Split("-")[0];
-        var arch = RuntimeInformation.RuntimeIdentifier.ToString().Split("-")[1];
-        var h = $"SynkClient/{version} " +
-                $"({RuntimeInformation.OSDescription}; {platform}; {arch}; " +
-                $"rv:{version}) {RuntimeInformation.FrameworkDescription.Replace(" ", "/")}";
-
-        return h;
+        var platform = RuntimeInformation.RuntimeIdentifier.Split("-")[0];
+        var arch = RuntimeInformation.RuntimeIdentifier.Split("-")[1];
+        return $"SynkClient/{version} " +
+               $"({RuntimeInformation.OSDescription}; {platform}; {arch}; " +
+               $"rv:{version}) {RuntimeInformation.FrameworkDescription.Replace(" ", "/")}";
     }
 
     private enum ConnectionState

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Box.Applications.Synk.Interfaces;
 using Microsoft.Extensions.Logging;
@@ -52,9 +51,7 @@ public class PdfProtocolCreator : IPdfProtocolCreator
             return true;
         }
 
-        var dir = GetAndPrepareFilePath();
-        var filename = GetFileName();
-        var fileName = dir + filename;
+        var fileName = GetAndPrepareFilePath() + GetFileName();
 
         var success = TryCreateSaveProtocol(exports, fileName);
         if (!success)
@@ -62,8 +59,7 @@ public class PdfProtocolCreator : IPdfProtocolCreator
             return false;
         }
 
-        var protocolOpened = TryOpenProtocol(fileName);
-        return protocolOpened;
+        return TryOpenProtocol(fileName);
     }
     
     protected internal bool TryCreateSaveProtocol(IEnumerable<ExportModel> exports, string fileName)
@@ -119,11 +115,10 @@ public class PdfProtocolCreator : IPdfProtocolCreator
         var htmlTemplate = GetHtmlTemplate(exportList, laborarten);
         var htmlContent = htmlTemplate.Render();
 
-        var pdf = await _boxHelpers.GetPdfByteArrayAsync(new PdfFromHtmlRequestModel
+        return await _boxHelpers.GetPdfByteArrayAsync(new PdfFromHtmlRequestModel
         {
             HtmlContent = htmlContent, Landscape = true
         });
-        return pdf;
     }
 
     protected internal ITemplate GetHtmlTemplate(List<ExportModel> exportList, IEnumerable<Laborart> laborarten)
@@ -155,8 +150,6 @@ public class PdfProtocolCreator : IPdfProtocolCreator
             UseShellExecute = true,
         };
         Process.Start(info);
-
-        _osHelper.IsOSPlatform(OSPlatform.Windows);
     }
 
     protected internal string GetAndPrepareFilePath()

@@ -10,8 +10,7 @@ namespace Box.Applications.Synk.MongoDb
         {
             var serializerRegistry = BsonSerializer.SerializerRegistry;
             var serializer = serializerRegistry.GetSerializer<T>();
-            var result = filter.Render(serializer, serializerRegistry).ToString();
-            return result;
+            return filter.Render(serializer, serializerRegistry).ToString();
         }
     
         public static string CreateFilter<T>(Expression<Func<T, bool>> expression)
@@ -21,8 +20,7 @@ namespace Box.Applications.Synk.MongoDb
 
             var serializerRegistry = BsonSerializer.SerializerRegistry;
             var serializer = serializerRegistry.GetSerializer<T>();
-            var result = filter.Render(serializer, serializerRegistry).ToString();
-            return result;
+            return filter.Render(serializer, serializerRegistry).ToString();
         }
     }
 }

@@ -130,14 +130,13 @@ namespace Box.Applications.Synk.WorkerServices
                 Builders<LabReportWorkFlow>.Filter.Or(reportFilters)
             };
             
-            var rModel = new SearchRequestModel
+            return new SearchRequestModel
             {
                 FilterDefinition = Builders<LabReportWorkFlow>.Filter.And(mainFilter).RenderToString(),
                 WithRendering = false,
                 Limit = 50,
                 Skip = 0
             };
-            return rModel;
         }
         
         public async Task<SearchResponseModel> GetItemsFromBox(SearchRequestModel searchModel)
@@ -240,7 +239,7 @@ namespace Box.Applications.Synk.WorkerServices
                 }
                 if (routingIgnore.Count > 0)
                 {
-                    returnValues.AddRange(routingIgnore.ToArray());
+                    returnValues.AddRange(routingIgnore);
                 }
 
                 countedCalls = UpdateRoutings(returnValues, countedCalls).Result;

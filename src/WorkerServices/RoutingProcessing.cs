@@ -55,8 +55,7 @@ public class RoutingProcessing : IRoutingProcessing
             logContext.WriteProcessingStart(res.Id, routVal.route_id);
 
             // In case of using the 'ignore order before date' setting, we check here
-            var mayIgnore = MayIgnoreRouting(res);
-            if (mayIgnore)
+            if (MayIgnoreRouting(res))
             {
                 AddIgnoredRouting(routingIgnore, res, routVal);
                 continue;
