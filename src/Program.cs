@@ -26,7 +26,7 @@ namespace Box.Applications.Synk
     public class Program
     {
         /// <summary>
-        /// Private key in Base64Forman, werden bei Schreiben und Lesen des Tokens eingesetzt.
+        /// Private key in Base64Format, werden bei Schreiben und Lesen des Tokens eingesetzt.
         /// </summary>
         public static string Secret { get; set; }
         
