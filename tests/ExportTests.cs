@@ -61,7 +61,7 @@ public class ExportTests
         var env = new TestEnv();
         env.Box.Config.ProtocolFileScheme = "[Date]_[DTREV]_protokoll.pdf";
         var functions = env.SynkFunctions();
-        var creator = new PdfProtocolCreator(NullLogger<IWorker>.Instance, () => functions, env.BoxHelpers, new OSHelper(), env.Settings);
+        var creator = new PdfProtocolCreator(NullLogger<IWorker>.Instance, () => functions, env.BoxHelpers, env.Settings);
 
         var name = creator.GetFileName();
 

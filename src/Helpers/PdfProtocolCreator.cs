@@ -19,7 +19,6 @@ public class PdfProtocolCreator : IPdfProtocolCreator
     private readonly ILogger _logger;
     private readonly ISynkFunctions _config;
     private readonly IBoxHelpers _boxHelpers;
-    private readonly IOSHelper _osHelper;
     private readonly string[] _cmdlineArgs;
     private readonly IRuntimeSettings _settings;
 
@@ -27,14 +26,12 @@ public class PdfProtocolCreator : IPdfProtocolCreator
         ILogger<IWorker> logger,
         Func<ISynkFunctions> config,
         IBoxHelpers boxHelpers,
-        IOSHelper osHelper,
         IRuntimeSettings settings
     )
     {
         _logger = logger;
         _config = config();
         _boxHelpers = boxHelpers;
-        _osHelper = osHelper;
         _cmdlineArgs = settings.CmdlineArgs;
         _settings = settings;
     }
